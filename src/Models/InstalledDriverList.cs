@@ -161,7 +161,7 @@ namespace Torritix.Genoa.Agent.Plugin.SystemInfo.Models
                             Description = serviceKey.GetValue("Description")?.ToString() ?? string.Empty,
                             DisplayName = service.DisplayName,
                             Status = service.Status.ToString(),
-                            StartMode = service.StartType.ToString(),
+                            StartMode = StartModeOf(service),
                             FileVersion = fileVersionInfo?.FileVersion ?? string.Empty,
                             FileDescription = fileVersionInfo?.FileDescription ?? string.Empty,
                             ProductName = fileVersionInfo?.ProductName ?? string.Empty,
@@ -187,6 +187,12 @@ namespace Torritix.Genoa.Agent.Plugin.SystemInfo.Models
 
             return DriverList.Count;
         }
+
+        /// <summary>
+        /// Mono's ServiceController has no StartType, and a member missing at run time fails the
+        /// whole method that names it, so it is read here, apart from CollectInstalledDrivers.
+        /// </summary>
+        private static string StartModeOf(ServiceController service) => service.StartType.ToString();
 
         /// <summary>
         /// True if a current driver is new or changed, or if the counts differ. Extra entries in
