@@ -23,7 +23,17 @@ namespace Torritix.Genoa.Agent.Plugin.SystemInfo.Tests
     /// </summary>
     internal sealed class Machine : IDisposable
     {
-        public static DateTime Now => DateTime.Now.AddTicks(-(DateTime.Now.Ticks % TimeSpan.TicksPerSecond));
+        /// <summary>
+        /// Now, in whole seconds.
+        /// </summary>
+        public static DateTime Now
+        {
+            get
+            {
+                var now = DateTime.Now;
+                return now.AddTicks(-(now.Ticks % TimeSpan.TicksPerSecond));
+            }
+        }
 
         public string Folder { get; } = Path.Combine(Path.GetTempPath(), Path.GetRandomFileName());
 
