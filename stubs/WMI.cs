@@ -2,6 +2,7 @@
 // wmi.xml of a stand-in machine folder, e.g.
 // <Wmi><Win32_OperatingSystem LastBootUpTime="20261213090000.000000+000"/>
 // <Win32_LogonSession StartTime="20261213090130.000000+000"/></Wmi>
+// With no Win32_LogonSession element, WMI found no logon session: GetLogonSession gives null.
 using System;
 using System.Globalization;
 using System.IO;
@@ -41,7 +42,9 @@ namespace Torritix.Genoa.Agent.Plugin.Common.Interfaces
             new WmiOperatingSystem { LastBootUpTime = Read("Win32_OperatingSystem", "LastBootUpTime") };
 
         public WmiLogonSession GetLogonSession() =>
-            new WmiLogonSession { StartTime = Read("Win32_LogonSession", "StartTime") };
+            IsAvailable() && XDocument.Load(_file).Root.Element("Win32_LogonSession") != null
+                ? new WmiLogonSession { StartTime = Read("Win32_LogonSession", "StartTime") }
+                : null;
 
         /// <summary>
         /// A WMI datetime is yyyyMMddHHmmss.ffffff, a sign and the UTC offset in minutes; it is

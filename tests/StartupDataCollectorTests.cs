@@ -36,6 +36,8 @@ namespace Torritix.Genoa.Agent.Plugin.SystemInfo.Tests
             Assert.True(collector.DidLogon);
             collector.CacheTimestamp("LastLogon", logon.AddMinutes(1));
             Assert.False(collector.DidLogon);
+            File.WriteAllText(Path.Combine(machine.Folder, "wmi.xml"), "<Wmi/>");
+            Assert.True(collector.DidLogon);
         }
 
         [Fact]

@@ -79,7 +79,7 @@ namespace Torritix.Genoa.Agent.Plugin.SystemInfo.Implementations
             {
                 var compareResult = CompareAgainstRegistry(
                     "LastLogon",
-                    _wmi?.GetLogonSession().StartTime
+                    _wmi?.GetLogonSession()?.StartTime
                 );
 
                 int result = compareResult ?? int.MinValue;

@@ -25,7 +25,7 @@ namespace Torritix.Genoa.Agent.Plugin.SystemInfo.Models
             DriverList.Clear();
 
             // Collect registry key once, rather than repeatedly for each driver
-            RegistryKey regKey = Registry.LocalMachine.OpenSubKey(@"SYSTEM\CurrentControlSet\Services");
+            using RegistryKey regKey = Registry.LocalMachine.OpenSubKey(@"SYSTEM\CurrentControlSet\Services");
             if (regKey == null)
             {
                 return 0;
@@ -35,6 +35,7 @@ namespace Torritix.Genoa.Agent.Plugin.SystemInfo.Models
             DateTime now = DateTime.Now;
             foreach (ServiceController service in ServiceController.GetDevices())
             {
+                using ServiceController device = service;   // Releases its service handle at the end of each pass
                 string driverType;
                 // File-system is tested first, so a service carrying both flags is reported as
                 // "File System"; other device types are skipped.
