@@ -39,20 +39,20 @@ namespace Torritix.Genoa.Agent.Plugin.Common.Interfaces
         public bool IsAvailable() => File.Exists(_file);
 
         public WmiOperatingSystem GetOperatingSystem() =>
-            new WmiOperatingSystem { LastBootUpTime = Read("Win32_OperatingSystem", "LastBootUpTime") };
+            new WmiOperatingSystem { LastBootUpTime = Read(Element("Win32_OperatingSystem"), "LastBootUpTime") };
 
         public WmiLogonSession GetLogonSession() =>
-            IsAvailable() && XDocument.Load(_file).Root.Element("Win32_LogonSession") != null
-                ? new WmiLogonSession { StartTime = Read("Win32_LogonSession", "StartTime") }
-                : null;
+            Element("Win32_LogonSession") is XElement session ? new WmiLogonSession { StartTime = Read(session, "StartTime") } : null;
+
+        private XElement Element(string className) => IsAvailable() ? XDocument.Load(_file).Root.Element(className) : null;
 
         /// <summary>
         /// A WMI datetime is yyyyMMddHHmmss.ffffff, a sign and the UTC offset in minutes; it is
-        /// given back in local time. A missing file or value gives null.
+        /// given back in local time. A missing element or value gives null.
         /// </summary>
-        private DateTime? Read(string className, string property)
+        private static DateTime? Read(XElement element, string property)
         {
-            var value = IsAvailable() ? XDocument.Load(_file).Root.Element(className)?.Attribute(property)?.Value : null;
+            var value = element?.Attribute(property)?.Value;
             if (value == null)
             {
                 return null;
