@@ -511,8 +511,7 @@ namespace Torritix.Genoa.Agent.Plugin.SystemInfo.Implementations
                         dateTime: DateTime.FromFileTimeUtc(previousSample.TimeStamp100nSec),
                         destinationTimeZone: TimeZoneInfo.Local);
 
-                    // The text says 80 regardless of the value of _processorPctIdleThreshold.
-                    _log?.Info($"{nameof(GetIdleTimestampAsync)}: Processor hit 80% idle: {idleTimestamp}");
+                    _log?.Info($"{nameof(GetIdleTimestampAsync)}: Processor hit {_processorPctIdleThreshold}% idle: {idleTimestamp}");
                 }
 
                 return idleTimestamp;
