@@ -363,7 +363,6 @@ namespace Torritix.Genoa.Agent.Plugin.SystemInfo.Implementations
                     // The WMI boot time is marked as local time without changing its value. The
                     // cached string and later duration math depend on treating it as local time.
                     bootupTime = DateTime.SpecifyKind((DateTime)bootupTime, DateTimeKind.Local);
-                    var cachedBootupTime = _registry.GetRegKeyString("SOFTWARE\\TORRITIX\\Torritix Insights", "LastOsBoot", null);
                     // The new boot time is cached every time this runs. That overwrites the value
                     // DidReboot compares against, so the next DidReboot check will report no
                     // reboot until the next boot.
@@ -639,7 +638,6 @@ namespace Torritix.Genoa.Agent.Plugin.SystemInfo.Implementations
                         // before it is cached. Caching it here changes what DidLogon compares
                         // against next time.
                         startTime = DateTime.SpecifyKind((DateTime)startTime, DateTimeKind.Local);
-                        var lastLogin = _registry.GetRegKeyString("SOFTWARE\\TORRITIX\\Torritix Insights", "LastLogon", null);
                         CacheTimestamp("LastLogon", (DateTime)startTime);
                     }
                 }
