@@ -28,7 +28,8 @@ namespace Torritix.Genoa.Agent.Plugin.SystemInfo.Example
 
             Console.WriteLine($"DidReboot: {collector.DidReboot}");
             Console.WriteLine($"DidLogon: {collector.DidLogon}");
-            Console.WriteLine($"LastBiosBootDuration: {collector.LastBiosBootDuration}");
+            var lastBiosBootDuration = collector.LastBiosBootDuration;
+            Console.WriteLine($"LastBiosBootDuration: {lastBiosBootDuration}");
 
             var metrics = await Task.WhenAll(
                 collector.GetOsBootDurationAsync(CancellationToken.None),
@@ -38,7 +39,7 @@ namespace Torritix.Genoa.Agent.Plugin.SystemInfo.Example
             {
                 Info =
                 {
-                    LastBiosBootDuration = collector.LastBiosBootDuration,
+                    LastBiosBootDuration = lastBiosBootDuration,
                     OsBootInfo = metrics[0],
                     LogonSessionInfo = metrics[1],
                     OsStartupInfo = metrics[2]
